@@ -1,0 +1,125 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace JalviFen.App.ViewModels
+{
+    public sealed class SettingsViewModel : ObservableObject
+    {
+        private readonly JalviFen.App.Services.ThemeManager _theme;
+
+        public SettingsViewModel(JalviFen.App.Services.ThemeManager theme, DashboardViewModel connect)
+        {
+            _theme = theme;
+            Connect = connect;
+        }
+
+        public DashboardViewModel Connect { get; }
+
+        public bool IsSystemTheme
+        {
+            get => _theme.Mode == JalviFen.App.Services.ThemeMode.System;
+            set => SetTheme(value, JalviFen.App.Services.ThemeMode.System);
+        }
+
+        public bool IsLightTheme
+        {
+            get => _theme.Mode == JalviFen.App.Services.ThemeMode.Light;
+            set => SetTheme(value, JalviFen.App.Services.ThemeMode.Light);
+        }
+
+        public bool IsDarkTheme
+        {
+            get => _theme.Mode == JalviFen.App.Services.ThemeMode.Dark;
+            set => SetTheme(value, JalviFen.App.Services.ThemeMode.Dark);
+        }
+
+        /// <summary>
+        /// The setter returns early on an unchanged value so no change notifications are raised for
+        /// it.
+        /// </summary>
+        public bool IsKillSwitchOn
+        {
+            get => JalviFen.App.Services.KillSwitchPreference.Enabled;
+            set
+            {
+                if (value == JalviFen.App.Services.KillSwitchPreference.Enabled)
+                {
+                    return;
+                }
+
+                JalviFen.App.Services.KillSwitchPreference.Enabled = value;
+                // The description and notice are computed from this value, so they are notified
+                // along with it.
+                OnPropertyChanged(nameof(IsKillSwitchOn));
+                OnPropertyChanged(nameof(KillSwitchDescription));
+                OnPropertyChanged(nameof(KillSwitchNotice));
+            }
+        }
+
+        public string KillSwitchDescription => IsKillSwitchOn
+            ? "Internet traffic is blocked if the VPN connection drops unexpectedly, so nothing leaks. When you disconnect yourself, the internet works normally."
+            : "Off: if the VPN connection drops, your internet keeps working but is no longer protected. We recommend keeping this on.";
+
+        /// <summary>
+        /// Only while connected; the new setting is not applied to a live connection. The notice is
+        /// not re-raised when the connection state changes, only when the setting does.
+        /// </summary>
+        public string? KillSwitchNotice => Connect.IsConnected ? "Applies the next time you connect." : null;
+
+        public bool AllowLocalNetwork
+        {
+            // Unlike the kill switch, these setters always save and notify, even when the value is
+            // unchanged.
+            get => JalviFen.App.Services.AppPreferences.GetBool(JalviFen.App.Services.AppPreferences.AllowLocalNetwork, false);
+            set
+            {
+                JalviFen.App.Services.AppPreferences.SetBool(JalviFen.App.Services.AppPreferences.AllowLocalNetwork, value);
+                OnPropertyChanged(nameof(AllowLocalNetwork));
+                OnPropertyChanged(nameof(LocalNetworkNotice));
+            }
+        }
+
+        public string? LocalNetworkNotice => Connect.IsConnected ? "Applies the next time you connect." : null;
+
+        public bool AutoConnectOnStart
+        {
+            get => JalviFen.App.Services.AppPreferences.GetBool(JalviFen.App.Services.AppPreferences.AutoConnectOnStart, false);
+            set
+            {
+                JalviFen.App.Services.AppPreferences.SetBool(JalviFen.App.Services.AppPreferences.AutoConnectOnStart, value);
+                OnPropertyChanged(nameof(AutoConnectOnStart));
+            }
+        }
+
+        // Start with Windows - registers/unregisters the app to launch when Windows starts.
+        public bool StartWithWindows
+        {
+            get => JalviFen.App.Services.AppPreferences.GetBool(JalviFen.App.Services.AppPreferences.StartWithWindows, false);
+            set
+            {
+                // The preference is saved before the registry entry; if the registry write fails
+                // it is only logged, so the two can disagree.
+                JalviFen.App.Services.AppPreferences.SetBool(JalviFen.App.Services.AppPreferences.StartWithWindows, value);
+                JalviFen.App.Services.StartupRegistration.Apply(value);
+                OnPropertyChanged(nameof(StartWithWindows));
+            }
+        }
+
+        /// <summary>
+        /// Radio-button style: only the newly selected option (value true) changes the mode, and
+        /// the deselect of the old one is ignored. All three flags are then re-raised, since one
+        /// mode change flips two of them.
+        /// </summary>
+        private void SetTheme(bool selected, JalviFen.App.Services.ThemeMode mode)
+        {
+            if (!selected)
+            {
+                return;
+            }
+
+            _theme.SetMode(mode);
+            OnPropertyChanged(nameof(IsSystemTheme));
+            OnPropertyChanged(nameof(IsLightTheme));
+            OnPropertyChanged(nameof(IsDarkTheme));
+        }
+    }
+}

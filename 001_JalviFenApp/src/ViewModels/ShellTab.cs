@@ -1,0 +1,13 @@
+namespace JalviFen.App.ViewModels;
+
+/// <summary>
+/// The bottom-bar destinations.
+/// </summary>
+public enum ShellTab
+{
+    Connect,
+    SpeedTest,
+    AddOns,
+    Help,
+    Account
+}

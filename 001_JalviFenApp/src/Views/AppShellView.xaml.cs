@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using JalviFen.App.ViewModels;
+
+namespace JalviFen.App.Views;
+
+public partial class AppShellView : UserControl
+{
+    /// <summary>
+    /// Parameterless constructor, required when the view is created from XAML.
+    /// </summary>
+    public AppShellView()
+    {
+        InitializeComponent();
+    }
+}

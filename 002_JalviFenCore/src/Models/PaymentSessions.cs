@@ -1,0 +1,9 @@
+using System;
+
+namespace JalviFen.Core.Models;
+
+/// <summary>A Stripe Checkout session URL (spec §3.4).</summary>
+public sealed record CheckoutSession(Uri CheckoutUrl);
+
+/// <summary>A Stripe customer-portal session URL (manage plan / payment method).</summary>
+public sealed record PortalSession(Uri PortalUrl);
