@@ -11,6 +11,16 @@ namespace JalviFen.Core.Http;
 /// </summary>
 public sealed class ApiException : Exception
 {
+    /// <summary>
+    /// The error's message becomes the exception's message, so logs show what the backend said.
+    /// </summary>
+    public ApiException(HttpStatusCode statusCode, ApiError? error)
+        : base(error?.Message)
+    {
+        StatusCode = statusCode;
+        Error = error;
+    }
+
     public HttpStatusCode StatusCode { get; }
     public ApiError? Error { get; }
     public string? BodySnippet { get; init; }

@@ -262,10 +262,10 @@ public sealed class BackendApiClient : IBackendApiClient
             // message; code may stay null.
             return new ApiError(code, message ?? $"Request failed with status {(int)response.StatusCode}.");
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
-            // Only JsonException is caught; a valid JSON body whose root is not an object, or
-            // whose code is not a string, throws InvalidOperationException from this error path.
+            // A valid JSON body whose root is not an object, or whose code is not a string, throws
+            // InvalidOperationException; it takes the same fallback as a body that is not JSON.
             return new ApiError(null, $"Request failed with status {(int)response.StatusCode}.");
         }
     }

@@ -2,22 +2,6 @@ using System;
 
 namespace JalviFen.Core.Models;
 
-/// <summary>The backend subscription states.</summary>
-public enum SubscriptionStatus
-{
-    /// <summary>
-    /// None is the zero value, so an unset status reads as no subscription.
-    /// </summary>
-    None,
-    Trialing,
-    /// <summary>
-    /// Active, Trialing and PastDue grant VPN access; None and Canceled do not.
-    /// </summary>
-    Active,
-    PastDue,
-    Canceled,
-}
-
 /// <summary>A user's subscription as reported by the backend.
 /// `active`, `trialing` and `past_due` keep VPN access (spec §3.4, PRD §3.2).</summary>
 public sealed record Subscription(

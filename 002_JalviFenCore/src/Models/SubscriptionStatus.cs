@@ -14,6 +14,9 @@ public enum SubscriptionStatus
     /// </summary>
     None = 0,
     Trialing = 1,
+    /// <summary>
+    /// Active, Trialing and PastDue grant VPN access; None and Canceled do not.
+    /// </summary>
     Active = 2,
     PastDue = 3,
     Canceled = 4,
