@@ -42,10 +42,11 @@ public sealed class TestNetwork : HttpMessageHandler
         });
 }
 
-/// <summary>An in-memory credential store holding only tokens.</summary>
+/// <summary>An in-memory credential store holding tokens and the last used email.</summary>
 public sealed class MemoryCredentialStore : ICredentialStore
 {
     public AuthTokens? Tokens { get; set; }
+    public string? LastEmail { get; private set; }
 
     public Task SaveAuthTokensAsync(AuthTokens tokens, CancellationToken ct = default)
     {
@@ -66,7 +67,11 @@ public sealed class MemoryCredentialStore : ICredentialStore
         return Task.CompletedTask;
     }
 
-    public Task SaveLastUsedEmailAsync(string email, CancellationToken ct = default) => Task.CompletedTask;
+    public Task SaveLastUsedEmailAsync(string email, CancellationToken ct = default)
+    {
+        LastEmail = email;
+        return Task.CompletedTask;
+    }
 
-    public Task<string?> LoadLastUsedEmailAsync(CancellationToken ct = default) => Task.FromResult<string?>(null);
+    public Task<string?> LoadLastUsedEmailAsync(CancellationToken ct = default) => Task.FromResult(LastEmail);
 }

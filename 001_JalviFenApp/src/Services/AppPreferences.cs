@@ -16,9 +16,11 @@ namespace JalviFen.App.Services
         public const string Language = "language";
         public const string DismissedUpdate = "dismissedUpdate";
 
-        private static readonly string FilePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "JalviFen", "preferences.txt");
+        // The app's own data folder; the credential files and the diagnostic log live here too.
+        public static readonly string Folder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalviFen");
+
+        private static readonly string FilePath = Path.Combine(Folder, "preferences.txt");
 
         /// <summary>
         /// Loaded once on first access and then cached; later changes to the file by anything else

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Microsoft.Win32;
 
 namespace JalviFen.App.Services
@@ -21,7 +20,8 @@ namespace JalviFen.App.Services
 
                 if (enabled)
                 {
-                    var exePath = Assembly.GetExecutingAssembly().Location;
+                    // The process's own path: the assembly's would be JalviFen.App.dll, which Windows can't start.
+                    var exePath = Environment.ProcessPath;
                     // Quoted so a path with spaces is read as one executable.
                     key.SetValue(ValueName, "\"" + exePath + "\"");
                 }

@@ -17,6 +17,7 @@ using JalviFen.Core.Http;
 using JalviFen.Core.Models;
 using Atom.Core.Models;
 using Atom.SDK.Core.Enumerations;
+using Country = Atom.Core.Models.Country;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Win32;
 

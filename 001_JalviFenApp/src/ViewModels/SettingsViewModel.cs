@@ -10,6 +10,15 @@ namespace JalviFen.App.ViewModels
         {
             _theme = theme;
             Connect = connect;
+            // Both notices show only while connected, so they follow the connection up and down.
+            Connect.PropertyChanged += (_, args) =>
+            {
+                if (args.PropertyName == nameof(DashboardViewModel.IsConnected))
+                {
+                    OnPropertyChanged(nameof(KillSwitchNotice));
+                    OnPropertyChanged(nameof(LocalNetworkNotice));
+                }
+            };
         }
 
         public DashboardViewModel Connect { get; }
@@ -60,8 +69,7 @@ namespace JalviFen.App.ViewModels
             : "Off: if the VPN connection drops, your internet keeps working but is no longer protected. We recommend keeping this on.";
 
         /// <summary>
-        /// Only while connected; the new setting is not applied to a live connection. The notice is
-        /// not re-raised when the connection state changes, only when the setting does.
+        /// Only while connected; the new setting is not applied to a live connection.
         /// </summary>
         public string? KillSwitchNotice => Connect.IsConnected ? "Applies the next time you connect." : null;
 
