@@ -85,9 +85,12 @@ signedIn.MapGet("/me", (HttpContext context) =>
 signedIn.MapGet("/vpn/status", () => Results.Json(new VpnStatus(false, null)));
 
 signedIn.MapPost("/vpn/credentials", (HttpContext context) =>
-    Caller(context).Account.Subscription.GrantsVpnAccess
-        ? Results.Json(new VpnCredentials(Caller(context).Account.UserId, Api.NewToken(), null))
-        : Api.Error(403, "subscription_required", "An active subscription is needed to use the VPN."));
+{
+    var account = Caller(context).Account;
+    return account.Subscription.GrantsVpnAccess
+        ? Results.Json(new VpnCredentials(account.UserId, Api.NewToken(), null))
+        : Api.Error(403, "subscription_required", "An active subscription is needed to use the VPN.");
+});
 
 signedIn.MapGet("/dedicated-ip", () => Results.Json(new { current = (DedicatedIpInfo?)null }));
 

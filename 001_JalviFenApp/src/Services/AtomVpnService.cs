@@ -68,7 +68,8 @@ public sealed class AtomVpnService
     {
         try
         {
-            return _engine.Status == VPNStatus.CONNECTED ? _engine.CurrentLocation : null;
+            // The engine holds a location only while connected.
+            return _engine.CurrentLocation;
         }
         catch (Exception ex)
         {

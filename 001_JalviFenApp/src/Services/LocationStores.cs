@@ -13,7 +13,7 @@ namespace JalviFen.App.Services
 
         public void Toggle(string iso, string? city)
         {
-            var list = StoredLocations.Read(Key).ToList();
+            var list = StoredLocations.Read(Key);
             if (!list.Remove((iso, city)))
             {
                 list.Add((iso, city));
