@@ -1,10 +1,12 @@
 // Stand-in for the JalviFen backend and website, which can't be reached from here. A minimal API
 // with its state in memory: accounts are made through signup, sign-in is a plain password check,
-// and billing answers unpaid (every subscription is "none"; nothing turns one on).
+// and billing answers unpaid (every subscription is "none"; nothing turns one on). The website's
+// pages that the App opens are plain server-rendered HTML on the same origin.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using JalviFen.Core.Models;
@@ -124,11 +126,100 @@ signedIn.MapMethods("/devices/current", new[] { "PATCH" }, (HttpContext context,
     return Results.NoContent();
 });
 
-signedIn.MapPost("/auth/webview-handoff", () => Results.Json(new { handoffToken = Api.NewToken() }));
+signedIn.MapPost("/auth/webview-handoff", (HttpContext context) =>
+    Results.Json(new { handoffToken = store.IssueHandoff(Caller(context).Account) }));
 
 // The website's part that the App reads: its release manifest.
 app.MapGet("/downloads/releases.json", () =>
     Results.File(Path.Combine(AppContext.BaseDirectory, "releases.json"), "application/json"));
+
+// The website's pages that the App opens in its WebView2. Each arrives with the embed=app&lang=..
+// query that the App adds; the pages ignore it.
+app.MapGet("/signup", () => Site.Page("Create account", """
+    <form id="signup">
+      <p><label>Email <input name="email" type="email"></label></p>
+      <p><label>Password <input name="password" type="password"></label></p>
+      <p><label><input name="acceptTerms" type="checkbox"> I accept the terms</label></p>
+      <p><button>Create account</button></p>
+    </form>
+    <p id="answer"></p>
+    <script>
+      document.getElementById("signup").onsubmit = async event => {
+        event.preventDefault();
+        const form = event.target;
+        const response = await fetch("/v1/auth/signup", {
+          method: "POST",
+          headers: { "Content-Type": "application/json" },
+          body: JSON.stringify({ email: form.email.value, password: form.password.value, acceptTerms: form.acceptTerms.checked })
+        });
+        document.getElementById("answer").textContent = response.ok
+          ? "Your account was made. Go back and log in."
+          : (await response.json()).message;
+      };
+    </script>
+    """));
+
+// A handoff token is redeemed once. Whatever the token, the website's earlier sign-in ends, so a
+// failed handoff never leaves another account signed in.
+app.MapGet("/session-handoff", (HttpContext context, string? token, string? redirect) =>
+{
+    var account = store.RedeemHandoff(token ?? string.Empty);
+    store.EndWebsiteSession(context.Request.Cookies[Site.SessionCookie]);
+    if (account is not null)
+    {
+        context.Response.Cookies.Append(Site.SessionCookie, store.StartWebsiteSession(account),
+            new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Lax });
+    }
+    // Escaped, so the key stays a path on this site.
+    return Results.Redirect("/" + Uri.EscapeDataString(redirect ?? string.Empty));
+});
+
+app.MapGet("/my-vpn", (HttpContext context) =>
+{
+    var account = store.WebsiteAccount(context.Request.Cookies[Site.SessionCookie]);
+    if (account is null)
+    {
+        return Site.Page("My VPN", "<p>You are signed out of the website.</p>");
+    }
+    return Site.Page("My VPN", $$"""
+        <p>Email: {{WebUtility.HtmlEncode(account.Email)}}</p>
+        <p>Subscription: {{account.Subscription.Status}}</p>
+        <form method="post" action="/my-vpn/language">
+          <label>Language <input name="language" value="{{WebUtility.HtmlEncode(account.PreferredLanguage ?? string.Empty)}}" placeholder="en"></label>
+          <button>Save</button>
+        </form>
+        <p><button id="logout">Log out</button></p>
+        <script>
+          document.getElementById("logout").onclick = async () => {
+            await fetch("/logout", { method: "POST" });
+            if (window.chrome && window.chrome.webview) {
+              window.chrome.webview.postMessage("logout");
+            }
+            location.reload();
+          };
+        </script>
+        """);
+});
+
+app.MapPost("/my-vpn/language", async (HttpContext context) =>
+{
+    var form = await context.Request.ReadFormAsync();
+    store.SetLanguage(context.Request.Cookies[Site.SessionCookie], form["language"].ToString().Trim());
+    return Results.Redirect("/my-vpn");
+});
+
+app.MapPost("/logout", (HttpContext context) =>
+{
+    store.EndWebsiteSession(context.Request.Cookies[Site.SessionCookie]);
+    context.Response.Cookies.Delete(Site.SessionCookie);
+    return Results.NoContent();
+});
+
+app.MapGet("/plans", () => Site.Page("Plans",
+    "<p>Payments are not available on this stand-in, so no plan can be bought here.</p>"));
+app.MapGet("/add-ons", () => Site.Page("Add-ons", "<p>This is the backend stand-in's add-ons page.</p>"));
+app.MapGet("/speedtest", () => Site.Page("Speed test", "<p>This is the backend stand-in's speed test page.</p>"));
+app.MapGet("/", () => Site.Page("Help", "<p>This is the backend stand-in's help page.</p>"));
 
 app.Run();
 
@@ -152,6 +243,15 @@ namespace JalviFen.Stubs.Backend
             Error(503, "payments_unavailable", "Payments are not available on this server.");
 
         public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+    }
+
+    internal static class Site
+    {
+        public const string SessionCookie = "site_session";
+
+        public static IResult Page(string title, string body) => Results.Content(
+            $"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>{title}</title></head>\n<body><h1>{title}</h1>\n{body}</body></html>\n",
+            "text/html; charset=utf-8");
     }
 
     internal sealed class Account
@@ -184,13 +284,17 @@ namespace JalviFen.Stubs.Backend
         public bool DeviceConnected { get; set; }
     }
 
-    /// <summary>Accounts, sessions and reset codes, kept in memory behind one lock.</summary>
+    /// <summary>Accounts, sessions, reset codes, handoff tokens and website sign-ins, kept in memory
+    /// behind one lock.</summary>
     internal sealed class Store
     {
         private readonly object _gate = new();
         private readonly Dictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<Session> _sessions = new();
         private readonly Dictionary<string, Account> _resetCodes = new();
+        // A handoff token is removed when it is redeemed, so a used one is unknown from then on.
+        private readonly Dictionary<string, Account> _handoffTokens = new();
+        private readonly Dictionary<string, Account> _websiteSessions = new();
 
         /// <summary>The new user's id, or null when the email is taken.</summary>
         public string? CreateAccount(string email, string password)
@@ -283,6 +387,67 @@ namespace JalviFen.Stubs.Backend
                 }
                 account.Password = newPassword;
                 return true;
+            }
+        }
+
+        public string IssueHandoff(Account account)
+        {
+            lock (_gate)
+            {
+                var token = Api.NewToken();
+                _handoffTokens[token] = account;
+                return token;
+            }
+        }
+
+        public Account? RedeemHandoff(string token)
+        {
+            lock (_gate)
+            {
+                return _handoffTokens.Remove(token, out var account) ? account : null;
+            }
+        }
+
+        /// <summary>The id the website's sign-in cookie names.</summary>
+        public string StartWebsiteSession(Account account)
+        {
+            lock (_gate)
+            {
+                var id = Api.NewToken();
+                _websiteSessions[id] = account;
+                return id;
+            }
+        }
+
+        public Account? WebsiteAccount(string? sessionId)
+        {
+            lock (_gate)
+            {
+                return sessionId is not null && _websiteSessions.TryGetValue(sessionId, out var account) ? account : null;
+            }
+        }
+
+        public void EndWebsiteSession(string? sessionId)
+        {
+            lock (_gate)
+            {
+                if (sessionId is not null)
+                {
+                    _websiteSessions.Remove(sessionId);
+                }
+            }
+        }
+
+        /// <summary>Sets the preferred language of the website's signed-in account; an empty value
+        /// clears it.</summary>
+        public void SetLanguage(string? sessionId, string language)
+        {
+            lock (_gate)
+            {
+                if (sessionId is not null && _websiteSessions.TryGetValue(sessionId, out var account))
+                {
+                    account.PreferredLanguage = language.Length == 0 ? null : language;
+                }
             }
         }
     }
