@@ -444,7 +444,7 @@ namespace JalviFen.Stubs.Backend
         {
             lock (_gate)
             {
-                if (sessionId is not null && _websiteSessions.TryGetValue(sessionId, out var account))
+                if (WebsiteAccount(sessionId) is { } account)
                 {
                     account.PreferredLanguage = language.Length == 0 ? null : language;
                 }

@@ -63,20 +63,8 @@ public sealed class AtomVpnService
     /// <summary>DateTime.MinValue when the engine can't say.</summary>
     public DateTime GetConnectedTime() => _engine.ConnectedTime;
 
-    /// <summary>Null when the engine can't say.</summary>
-    public Location? TryGetConnectedLocation()
-    {
-        try
-        {
-            // The engine holds a location only while connected.
-            return _engine.CurrentLocation;
-        }
-        catch (Exception ex)
-        {
-            DiagnosticLog.Write(ex, "AtomVpnService: no connected location");
-            return null;
-        }
-    }
+    /// <summary>Null while not connected: the engine holds a location only then.</summary>
+    public Location? TryGetConnectedLocation() => _engine.CurrentLocation;
 
     public Location? GetCurrentLocation() => _engine.CurrentLocation;
 
