@@ -34,9 +34,7 @@ public sealed class BackendApiClient : IBackendApiClient
     public async Task<string> SignupAsync(string email, string password, bool acceptTerms,
         CancellationToken ct = default)
     {
-        // This response is not disposed here, unlike the GET calls; the same holds for every
-        // PostAsync caller that reads a body.
-        var response = await PostAsync("auth/signup",
+        using var response = await PostAsync("auth/signup",
                 new { email, password, acceptTerms }, ct)
             .ConfigureAwait(false);
         var doc = await ReadAsync<JsonElement>(response, ct).ConfigureAwait(false);
@@ -48,7 +46,7 @@ public sealed class BackendApiClient : IBackendApiClient
     public async Task<AuthTokens> LoginAsync(string email, string password,
         string? deviceName = null, string? platform = null, CancellationToken ct = default)
     {
-        var response = await PostAsync("auth/login",
+        using var response = await PostAsync("auth/login",
                 new { email, password, deviceName, platform }, ct)
             .ConfigureAwait(false);
         return await ReadAsync<AuthTokens>(response, ct).ConfigureAwait(false);
@@ -71,7 +69,7 @@ public sealed class BackendApiClient : IBackendApiClient
 
     public async Task<AuthTokens> RefreshAsync(string refreshToken, CancellationToken ct = default)
     {
-        var response = await PostAsync("auth/refresh", new { refreshToken }, ct)
+        using var response = await PostAsync("auth/refresh", new { refreshToken }, ct)
             .ConfigureAwait(false);
         return await ReadAsync<AuthTokens>(response, ct).ConfigureAwait(false);
     }
@@ -95,7 +93,7 @@ public sealed class BackendApiClient : IBackendApiClient
     {
         // An empty POST, not a GET, even though nothing is sent; payload null means no
         // Content-Type header either.
-        var response = await PostAsync("vpn/credentials", payload: null, ct).ConfigureAwait(false);
+        using var response = await PostAsync("vpn/credentials", payload: null, ct).ConfigureAwait(false);
         return await ReadAsync<VpnCredentials>(response, ct).ConfigureAwait(false);
     }
 
@@ -133,7 +131,7 @@ public sealed class BackendApiClient : IBackendApiClient
     public async Task<ServerSelection> GetOptimizedServerAsync(string countrySlug, int? cityId,
         IReadOnlyList<string> protocols, string deviceType = "windows", CancellationToken ct = default)
     {
-        var response = await PostAsync("vpn/servers/optimized",
+        using var response = await PostAsync("vpn/servers/optimized",
                 new { countrySlug, cityId, protocols, deviceType }, ct)
             .ConfigureAwait(false);
         return await ReadAsync<ServerSelection>(response, ct).ConfigureAwait(false);
@@ -142,7 +140,7 @@ public sealed class BackendApiClient : IBackendApiClient
     public async Task<CheckoutSession> CreateCheckoutSessionAsync(string planId, Uri successUrl, Uri cancelUrl,
         CancellationToken ct = default)
     {
-        var response = await PostAsync("subscriptions/checkout",
+        using var response = await PostAsync("subscriptions/checkout",
                 new { planId, successUrl, cancelUrl }, ct)
             .ConfigureAwait(false);
         return await ReadAsync<CheckoutSession>(response, ct).ConfigureAwait(false);
@@ -150,7 +148,7 @@ public sealed class BackendApiClient : IBackendApiClient
 
     public async Task<PortalSession> CreatePortalSessionAsync(CancellationToken ct = default)
     {
-        var response = await PostAsync("subscriptions/portal", payload: null, ct).ConfigureAwait(false);
+        using var response = await PostAsync("subscriptions/portal", payload: null, ct).ConfigureAwait(false);
         return await ReadAsync<PortalSession>(response, ct).ConfigureAwait(false);
     }
 
@@ -163,7 +161,7 @@ public sealed class BackendApiClient : IBackendApiClient
 
     public async Task<string> RequestWebviewHandoffAsync(CancellationToken ct = default)
     {
-        var response = await PostAsync("auth/webview-handoff", payload: null, ct).ConfigureAwait(false);
+        using var response = await PostAsync("auth/webview-handoff", payload: null, ct).ConfigureAwait(false);
         var doc = await ReadAsync<JsonElement>(response, ct).ConfigureAwait(false);
         // Same shape rule as signup: a missing handoffToken throws KeyNotFoundException, not
         // ApiException.
