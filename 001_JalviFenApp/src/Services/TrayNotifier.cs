@@ -37,9 +37,9 @@ internal static class TrayNotifier
                 _icon ??= new WinForms.NotifyIcon
                 {
                     // The app's own icon, not a generic one: it is what identifies the balloon
-                    // as ours.
-                    Icon = Icon.ExtractAssociatedIcon(
-                               System.Reflection.Assembly.GetExecutingAssembly().Location),
+                    // as ours. The process's path, not the assembly's: that is the .dll, or empty
+                    // in a single-file build.
+                    Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!),
                     Text = "JalviFen",
                 };
                 _icon.Visible = true;

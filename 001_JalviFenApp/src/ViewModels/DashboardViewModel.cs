@@ -183,6 +183,16 @@ public sealed partial class DashboardViewModel : ObservableObject
     private DateTimeOffset _pausedUntil;
     private readonly DispatcherTimer _pauseTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 
+    // The engine service outlives this view model (each sign-in makes a new one), so its handlers
+    // are kept to be unhooked at sign-out.
+    private readonly EventHandler<VPNState> _onStateChanged;
+    private readonly EventHandler _onConnected;
+    private readonly EventHandler<string> _onDisconnected;
+    private readonly EventHandler<Location> _onConnectedLocationChanged;
+    private readonly EventHandler<string> _onDialError;
+    private readonly EventHandler<string> _onDependenciesMissing;
+    private readonly EventHandler<bool> _onInitialized;
+
     [ObservableProperty]
     private bool _isPaused;
 
@@ -221,8 +231,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         _updateCheckTimer.Start();
         CheckForUpdateAfterStartAsync();
 
-        _vpn.StateChanged += (_, state) => TunnelStatusMessage = DescribeState(state);
-        _vpn.Connected += (_, _) =>
+        _vpn.StateChanged += _onStateChanged = (_, state) => TunnelStatusMessage = DescribeState(state);
+        _vpn.Connected += _onConnected = (_, _) =>
         {
             IsConnected = true;
             IsConnecting = false;
@@ -233,7 +243,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             RefreshExternalIpAsync();
             ReportVpnConnectionStateAsync(isConnected: true);
         };
-        _vpn.Disconnected += (e, message) =>
+        _vpn.Disconnected += _onDisconnected = (e, message) =>
         {
             // IsConnected is read before ApplyDisconnected clears it; moving this line after that
             // call would make every drop look like it was never up.
@@ -259,11 +269,11 @@ public sealed partial class DashboardViewModel : ObservableObject
                 _ = RedialLastAsync();
             }
         };
-        _vpn.ConnectedLocationChanged += (_, location) =>
+        _vpn.ConnectedLocationChanged += _onConnectedLocationChanged = (_, location) =>
         {
             ApplyConnectedLocation(location);
         };
-        _vpn.DialError += (_, message) =>
+        _vpn.DialError += _onDialError = (_, message) =>
         {
             // A failed dial only reports back through here: clear the connecting state and
             // surface it instead of leaving the app sitting on "Connecting..." forever.
@@ -276,12 +286,12 @@ public sealed partial class DashboardViewModel : ObservableObject
         };
         // Every dial was refused because the engine binaries are missing or broken: a reinstall is
         // what repairs it, so it gets said in those words rather than "could not connect".
-        _vpn.DependenciesMissing += (_, message) =>
+        _vpn.DependenciesMissing += _onDependenciesMissing = (_, message) =>
         {
             DiagnosticLog.Write(message, "VPN engine dependencies missing");
             TunnelStatusMessage = "VPN engine is not set up correctly. Please reinstall the app.";
         };
-        _vpn.Initialized += (e, success) =>
+        _vpn.Initialized += _onInitialized = (e, success) =>
         {
             DiagnosticLog.Write($"Initialized event fired: success={success}", "Initialized");
             CanConnect = success;
@@ -298,6 +308,28 @@ public sealed partial class DashboardViewModel : ObservableObject
     }
 
     private Action OnLoggedOut { get; }
+
+    /// <summary>
+    /// Signing out ends this view model, so it lets go of the timers, the wake event and the
+    /// engine's events that would otherwise keep it alive, polling and reacting.
+    /// </summary>
+    private void ReleaseForSignOut()
+    {
+        _statsTimer.Stop();
+        _entitlementRefreshTimer.Stop();
+        _publicIpTimer.Stop();
+        _tunnelProbeTimer.Stop();
+        _updateCheckTimer.Stop();
+        _pauseTimer.Stop();
+        SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+        _vpn.StateChanged -= _onStateChanged;
+        _vpn.Connected -= _onConnected;
+        _vpn.Disconnected -= _onDisconnected;
+        _vpn.ConnectedLocationChanged -= _onConnectedLocationChanged;
+        _vpn.DialError -= _onDialError;
+        _vpn.DependenciesMissing -= _onDependenciesMissing;
+        _vpn.Initialized -= _onInitialized;
+    }
 
     private static void NotifyConnectionLostIfWindowInBackground()
     {
@@ -809,6 +841,8 @@ public sealed partial class DashboardViewModel : ObservableObject
             using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             using var request = new HttpRequestMessage(HttpMethod.Get, PublicIpUrl);
             using var response = await ExternalIpHttpClient.SendAsync(request, cancel.Token).ConfigureAwait(true);
+            // An error page is no address: it fails the lookup like no answer does.
+            response.EnsureSuccessStatusCode();
             var body = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
             ip = body.Trim();
         }
@@ -1145,10 +1179,13 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         catch (ApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
         {
+            ReleaseForSignOut();
             if (IsConnected)
             {
                 DiagnosticLog.Write("Access token revoked server-side while connected — disconnecting.", "LoadAsync");
                 _vpn.Disconnect();
+                // Said here, as the Disconnected handler is released and won't see this unwanted drop.
+                NotifyConnectionLostIfWindowInBackground();
             }
             await _credentialStore.ClearAsync().ConfigureAwait(true);
             OnLoggedOut();
@@ -1444,10 +1481,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         {
             DiagnosticLog.Write(ex, "LogoutAsync: server-side logout call failed, logging out locally anyway");
         }
-        _entitlementRefreshTimer.Stop();
-        _tunnelProbeTimer.Stop();
-        _updateCheckTimer.Stop();
-        _pauseTimer.Stop();
+        ReleaseForSignOut();
         IsPaused = false;
         // Timers are stopped and the pause cleared before disconnecting, so no probe, resume or
         // refresh redials after sign-out.
