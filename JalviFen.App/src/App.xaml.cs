@@ -1,10 +1,8 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using JalviFen.App.Services;
 using JalviFen.App.ViewModels;
-using JalviFen.App.Views;
 using JalviFen.Core.Contracts;
 using JalviFen.Core.Http;
 using Microsoft.Extensions.Configuration;

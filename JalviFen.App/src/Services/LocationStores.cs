@@ -45,7 +45,7 @@ namespace JalviFen.App.Services
             (AppPreferences.GetString(key) ?? string.Empty)
                 .Split(';', System.StringSplitOptions.RemoveEmptyEntries)
                 .Select(entry => entry.Split('|'))
-                .Select(parts => (parts[0], parts.Length > 1 && parts[1].Length > 0 ? parts[1] : (string?)null))
+                .Select(parts => (parts[0], parts.Length > 1 && parts[1].Length > 0 ? parts[1] : null))
                 .ToList();
 
         public static void Write(string key, IEnumerable<(string Iso, string? City)> places) =>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalviFen.App.Services;
@@ -49,9 +48,9 @@ public sealed partial class AppShellViewModel : ObservableObject
     public AppShellViewModel(
         IBackendApiClient api,
         ICredentialStore credentialStore,
-        Services.AtomVpnService vpn,
+        AtomVpnService vpn,
         IConfiguration configuration,
-        Services.ThemeManager theme,
+        ThemeManager theme,
         Action onLoggedOut)
     {
         // The trailing slash is trimmed so that appended paths such as "/speedtest" do not produce

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalviFen.App.Services;
@@ -42,7 +39,7 @@ public sealed partial class LocationsViewModel : ObservableObject
             {
                 // Posted to the dispatcher because the dashboard may raise these changes off the
                 // UI thread and the rebuild touches bound collections.
-                System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)Rebuild);
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(Rebuild);
             }
         };
     }
@@ -175,7 +172,7 @@ public sealed partial class LocationsViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                JalviFen.App.Services.DiagnosticLog.Write(ex,
+                DiagnosticLog.Write(ex,
                     "LocationsViewModel: GetOptimizedCountries failed, falling back to the server rank");
                 // Countries without a rank are left out, so the list may hold fewer than three
                 // entries or none.

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
+using JalviFen.App.Services;
 using JalviFen.Core.Contracts;
 using JalviFen.Core.Http;
 
@@ -110,7 +111,7 @@ namespace JalviFen.App.ViewModels
             }
             catch (Exception ex)
             {
-                JalviFen.App.Services.DiagnosticLog.Write(ex, "OpenWebsite failed for /signup");
+                DiagnosticLog.Write(ex, "OpenWebsite failed for /signup");
                 ErrorMessage = "Couldn't open signup. Visit " + WebsiteBaseUrl + "/signup instead.";
             }
         }

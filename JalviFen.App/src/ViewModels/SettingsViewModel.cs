@@ -1,12 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using JalviFen.App.Services;
 
 namespace JalviFen.App.ViewModels
 {
     public sealed class SettingsViewModel : ObservableObject
     {
-        private readonly JalviFen.App.Services.ThemeManager _theme;
+        private readonly ThemeManager _theme;
 
-        public SettingsViewModel(JalviFen.App.Services.ThemeManager theme, DashboardViewModel connect)
+        public SettingsViewModel(ThemeManager theme, DashboardViewModel connect)
         {
             _theme = theme;
             Connect = connect;
@@ -25,20 +26,20 @@ namespace JalviFen.App.ViewModels
 
         public bool IsSystemTheme
         {
-            get => _theme.Mode == JalviFen.App.Services.ThemeMode.System;
-            set => SetTheme(value, JalviFen.App.Services.ThemeMode.System);
+            get => _theme.Mode == ThemeMode.System;
+            set => SetTheme(value, ThemeMode.System);
         }
 
         public bool IsLightTheme
         {
-            get => _theme.Mode == JalviFen.App.Services.ThemeMode.Light;
-            set => SetTheme(value, JalviFen.App.Services.ThemeMode.Light);
+            get => _theme.Mode == ThemeMode.Light;
+            set => SetTheme(value, ThemeMode.Light);
         }
 
         public bool IsDarkTheme
         {
-            get => _theme.Mode == JalviFen.App.Services.ThemeMode.Dark;
-            set => SetTheme(value, JalviFen.App.Services.ThemeMode.Dark);
+            get => _theme.Mode == ThemeMode.Dark;
+            set => SetTheme(value, ThemeMode.Dark);
         }
 
         /// <summary>
@@ -47,15 +48,15 @@ namespace JalviFen.App.ViewModels
         /// </summary>
         public bool IsKillSwitchOn
         {
-            get => JalviFen.App.Services.KillSwitchPreference.Enabled;
+            get => KillSwitchPreference.Enabled;
             set
             {
-                if (value == JalviFen.App.Services.KillSwitchPreference.Enabled)
+                if (value == KillSwitchPreference.Enabled)
                 {
                     return;
                 }
 
-                JalviFen.App.Services.KillSwitchPreference.Enabled = value;
+                KillSwitchPreference.Enabled = value;
                 // The description and notice are computed from this value, so they are notified
                 // along with it.
                 OnPropertyChanged(nameof(IsKillSwitchOn));
@@ -77,10 +78,10 @@ namespace JalviFen.App.ViewModels
         {
             // Unlike the kill switch, these setters always save and notify, even when the value is
             // unchanged.
-            get => JalviFen.App.Services.AppPreferences.GetBool(JalviFen.App.Services.AppPreferences.AllowLocalNetwork, false);
+            get => AppPreferences.GetBool(AppPreferences.AllowLocalNetwork, false);
             set
             {
-                JalviFen.App.Services.AppPreferences.SetBool(JalviFen.App.Services.AppPreferences.AllowLocalNetwork, value);
+                AppPreferences.SetBool(AppPreferences.AllowLocalNetwork, value);
                 OnPropertyChanged(nameof(AllowLocalNetwork));
                 OnPropertyChanged(nameof(LocalNetworkNotice));
             }
@@ -90,10 +91,10 @@ namespace JalviFen.App.ViewModels
 
         public bool AutoConnectOnStart
         {
-            get => JalviFen.App.Services.AppPreferences.GetBool(JalviFen.App.Services.AppPreferences.AutoConnectOnStart, false);
+            get => AppPreferences.GetBool(AppPreferences.AutoConnectOnStart, false);
             set
             {
-                JalviFen.App.Services.AppPreferences.SetBool(JalviFen.App.Services.AppPreferences.AutoConnectOnStart, value);
+                AppPreferences.SetBool(AppPreferences.AutoConnectOnStart, value);
                 OnPropertyChanged(nameof(AutoConnectOnStart));
             }
         }
@@ -101,13 +102,13 @@ namespace JalviFen.App.ViewModels
         // Start with Windows - registers/unregisters the app to launch when Windows starts.
         public bool StartWithWindows
         {
-            get => JalviFen.App.Services.AppPreferences.GetBool(JalviFen.App.Services.AppPreferences.StartWithWindows, false);
+            get => AppPreferences.GetBool(AppPreferences.StartWithWindows, false);
             set
             {
                 // The preference is saved before the registry entry; if the registry write fails
                 // it is only logged, so the two can disagree.
-                JalviFen.App.Services.AppPreferences.SetBool(JalviFen.App.Services.AppPreferences.StartWithWindows, value);
-                JalviFen.App.Services.StartupRegistration.Apply(value);
+                AppPreferences.SetBool(AppPreferences.StartWithWindows, value);
+                StartupRegistration.Apply(value);
                 OnPropertyChanged(nameof(StartWithWindows));
             }
         }
@@ -117,7 +118,7 @@ namespace JalviFen.App.ViewModels
         /// the deselect of the old one is ignored. All three flags are then re-raised, since one
         /// mode change flips two of them.
         /// </summary>
-        private void SetTheme(bool selected, JalviFen.App.Services.ThemeMode mode)
+        private void SetTheme(bool selected, ThemeMode mode)
         {
             if (!selected)
             {

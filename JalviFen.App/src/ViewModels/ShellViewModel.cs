@@ -1,7 +1,7 @@
-using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Configuration;
+using JalviFen.App.Services;
 using JalviFen.Core.Contracts;
 
 namespace JalviFen.App.ViewModels
@@ -10,11 +10,11 @@ namespace JalviFen.App.ViewModels
     {
         private readonly IBackendApiClient _api;
         private readonly ICredentialStore _credentialStore;
-        private readonly JalviFen.App.Services.AtomVpnService _vpn;
+        private readonly AtomVpnService _vpn;
         private readonly IConfiguration _configuration;
-        private readonly JalviFen.App.Services.ThemeManager _theme;
+        private readonly ThemeManager _theme;
 
-        public ShellViewModel(IBackendApiClient api, ICredentialStore credentialStore, JalviFen.App.Services.AtomVpnService vpn, IConfiguration configuration, JalviFen.App.Services.ThemeManager theme)
+        public ShellViewModel(IBackendApiClient api, ICredentialStore credentialStore, AtomVpnService vpn, IConfiguration configuration, ThemeManager theme)
         {
             _api = api;
             _credentialStore = credentialStore;
@@ -63,7 +63,7 @@ namespace JalviFen.App.ViewModels
             // fixed screen.
             _previousViewModel = CurrentViewModel;
             // Closing restores the screen saved at the last ShowWebsite call.
-            CurrentViewModel = new WebsiteViewModel(JalviFen.App.Services.EmbedUrl.WithEmbedParam(url), () => CurrentViewModel = _previousViewModel);
+            CurrentViewModel = new WebsiteViewModel(EmbedUrl.WithEmbedParam(url), () => CurrentViewModel = _previousViewModel);
         }
 
         [ObservableProperty]

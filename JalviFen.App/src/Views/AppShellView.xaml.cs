@@ -1,6 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using JalviFen.App.ViewModels;
 
 namespace JalviFen.App.Views;
 
