@@ -44,11 +44,11 @@ internal static class TrayNotifier
                 };
                 _icon.Visible = true;
                 // Warning, not Error: a drop is something to act on, not a crash.
-                _icon.ShowBalloonTip(ClickAllowance, title, text, WinForms.ToolTipIcon.Warning);
+                _icon.ShowBalloonTip(BalloonTimeoutMilliseconds, title, text, WinForms.ToolTipIcon.Warning);
 
                 // Hide the icon again after the balloon has had its time: otherwise the app
                 // keeps a permanent, useless tray entry.
-                _hideTimer ??= new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(ClickAllowance / 1000.0 + 4) };
+                _hideTimer ??= new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(BalloonTimeoutMilliseconds / 1000.0 + 4) };
                 // Unhooking before hooking keeps exactly one HideIcon handler on the shared timer
                 // however many balloons are shown.
                 _hideTimer.Tick -= HideIcon;
@@ -80,5 +80,5 @@ internal static class TrayNotifier
     /// Milliseconds the balloon is asked to stay; the hide timer waits this plus four seconds, 6000
     /// giving 10 seconds.
     /// </summary>
-    private const int ClickAllowance = 6000;
+    private const int BalloonTimeoutMilliseconds = 6000;
 }

@@ -243,7 +243,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             RefreshExternalIpAsync();
             ReportVpnConnectionStateAsync(isConnected: true);
         };
-        _vpn.Disconnected += _onDisconnected = (e, message) =>
+        _vpn.Disconnected += _onDisconnected = (_, message) =>
         {
             // IsConnected is read before ApplyDisconnected clears it; moving this line after that
             // call would make every drop look like it was never up.
@@ -291,7 +291,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             DiagnosticLog.Write(message, "VPN engine dependencies missing");
             TunnelStatusMessage = "VPN engine is not set up correctly. Please reinstall the app.";
         };
-        _vpn.Initialized += _onInitialized = (e, success) =>
+        _vpn.Initialized += _onInitialized = (_, success) =>
         {
             DiagnosticLog.Write($"Initialized event fired: success={success}", "Initialized");
             CanConnect = success;
@@ -633,7 +633,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         _updateUrl = update.Url;
         _updateVersionText = update.Version.ToString(3);
         // A version the user dismissed stays hidden, but a newer version shows the notice again.
-        if (AppPreferences.GetString("dismissedUpdate") == _updateVersionText)
+        if (AppPreferences.GetString(AppPreferences.DismissedUpdate) == _updateVersionText)
         {
             return;
         }
@@ -662,7 +662,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         if (_updateVersionText != null)
         {
-            AppPreferences.SetString("dismissedUpdate", _updateVersionText);
+            AppPreferences.SetString(AppPreferences.DismissedUpdate, _updateVersionText);
         }
         UpdateNotice = null;
     }
@@ -1036,7 +1036,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private void TryAutoConnect()
     {
-        if (_autoConnectTried || !AppPreferences.GetBool("autoConnectOnStart", false))
+        if (_autoConnectTried || !AppPreferences.GetBool(AppPreferences.AutoConnectOnStart, false))
         {
             return;
         }
@@ -1052,7 +1052,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         UseDedicatedIp = false;
         UseFastestServer = true;
-        AppPreferences.SetString("lastLocation", "fastest");
+        AppPreferences.SetString(AppPreferences.LastLocation, "fastest");
     }
 
     public void SelectDedicated()
@@ -1063,7 +1063,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         UseFastestServer = false;
         UseDedicatedIp = true;
-        AppPreferences.SetString("lastLocation", "dedicated");
+        AppPreferences.SetString(AppPreferences.LastLocation, "dedicated");
     }
 
     public async Task RefreshDedicatedIpAsync()
@@ -1090,7 +1090,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         // The stored dedicated choice is restored only when nothing is dialing or connected, so a
         // refresh never switches the live location label.
-        if (!UseDedicatedIp && !IsLive && AppPreferences.GetString("lastLocation") == "dedicated")
+        if (!UseDedicatedIp && !IsLive && AppPreferences.GetString(AppPreferences.LastLocation) == "dedicated")
         {
             UseFastestServer = false;
             UseDedicatedIp = true;
@@ -1109,12 +1109,12 @@ public sealed partial class DashboardViewModel : ObservableObject
             : FilteredCities.FirstOrDefault(candidate => candidate.Name == city.Name) ?? city;
         // Stored as "ISO|city"; an empty city part means the whole country. RestoreLastLocation
         // reads the same format.
-        AppPreferences.SetString("lastLocation", country.ISOCode + "|" + SelectedCity?.Name);
+        AppPreferences.SetString(AppPreferences.LastLocation, country.ISOCode + "|" + SelectedCity?.Name);
     }
 
     private void RestoreLastLocation()
     {
-        var stored = AppPreferences.GetString("lastLocation");
+        var stored = AppPreferences.GetString(AppPreferences.LastLocation);
         if (stored == null || stored == "fastest")
         {
             return;

@@ -232,7 +232,7 @@ public sealed partial class LocationsViewModel : ObservableObject
 
             // A country favourite carries no latency of its own; borrow the best latency probed for it.
             var latency = city?.Latency is > 0 ? city.Latency
-                : _latencyByIso.TryGetValue(iso, out var bestIso) ? bestIso : 0;
+                : _latencyByIso.TryGetValue(iso, out var bestLatency) ? bestLatency : 0;
             FavoriteEntries.Add(new LocationEntry(country, city, latency > 0 ? $"{latency} ms" : null));
         }
 

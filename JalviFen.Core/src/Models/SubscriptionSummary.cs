@@ -43,10 +43,10 @@ public sealed record SubscriptionSummary(string? Line, string? Notice)
 
         // True when the period will end rather than renew, either because it is a trial or because
         // it is set to cancel at period end.
-        var renews = subscription.Status == SubscriptionStatus.Trialing ||
+        var ends = subscription.Status == SubscriptionStatus.Trialing ||
                      subscription.CancelAtPeriodEnd;
         // A plan that keeps going gets a renewal line and never an ends-soon notice.
-        if (!renews)
+        if (!ends)
         {
             return new SubscriptionSummary($"Renews {relative} ({absolute})", null);
         }
