@@ -2,7 +2,7 @@ using System;
 
 namespace JalviFen.Core.Models;
 
-/// <summary>A Stripe Checkout session URL (spec §3.4).</summary>
+/// <summary>A Stripe Checkout session URL.</summary>
 public sealed record CheckoutSession(Uri CheckoutUrl);
 
 /// <summary>A Stripe customer-portal session URL (manage plan / payment method).</summary>

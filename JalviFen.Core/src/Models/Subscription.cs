@@ -3,7 +3,7 @@ using System;
 namespace JalviFen.Core.Models;
 
 /// <summary>A user's subscription as reported by the backend.
-/// `active`, `trialing` and `past_due` keep VPN access (spec §3.4, PRD §3.2).</summary>
+/// `active`, `trialing` and `past_due` keep VPN access.</summary>
 public sealed record Subscription(
     string PlanId,
     SubscriptionStatus Status,

@@ -2,7 +2,7 @@ using System;
 
 namespace JalviFen.Core.Models;
 
-/// <summary>Display notices derived from a <see cref="Subscription"/> (spec §3.4).</summary>
+/// <summary>Display notices derived from a <see cref="Subscription"/>.</summary>
 public sealed record SubscriptionSummary(string? Line, string? Notice)
 {
     /// <summary>Ends-soon notice window.</summary>
